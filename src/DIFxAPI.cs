@@ -90,7 +90,7 @@ namespace difxAppForms
             }
             catch (System.BadImageFormatException e)
             {
-                sb.AppendLine("Possible attempt of running application with wrong version of DIFxAPI.dll according to system architecture.  Make sure that 64 bit systems runs with the amd64 bit version of DIFxAPI.dll. 32 bit systems must run with the x64 version of DIFxAPI.dll.\n");
+                sb.AppendLine("Possible attempt of running application with wrong version of DIFxAPI.dll according to system architecture.  Make sure that 64 bit systems runs with the amd64 bit version of DIFxAPI.dll. 32 bit systems must run with the x86 version of DIFxAPI.dll.\n");
                 sb.AppendLine("Replace the existing DIFxAPI.dll with the correct version according to system architecture!\n");
                 sb.AppendLine (e.Message);
             }
