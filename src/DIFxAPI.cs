@@ -36,6 +36,10 @@ namespace difxAppForms
         [DllImport("DIFxAPI.dll", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern int SetDifxLogCallback(DIFLOGCALLBACK LogCallback, IntPtr CallbackContext);
 
+        // Held for the whole run, so the garbage collector cannot free the delegate that the
+        // native side keeps calling.
+        static readonly DIFLOGCALLBACK DIFLogCallback = DIFLogCallbackFunc;
+
         /// <summary>
         /// Windows Forms message boxes need a single-threaded apartment.
         /// </summary>
@@ -61,7 +65,7 @@ namespace difxAppForms
                 // The callback writes straight to the console rather than into sb, so the
                 // installer's own events appear before the collected report and never in the
                 // message box.
-                SetDifxLogCallback(DIFLogCallbackFunc, IntPtr.Zero);
+                SetDifxLogCallback(DIFLogCallback, IntPtr.Zero);
 
                 //
                 // Preinstall all found .INF files
